@@ -62,7 +62,7 @@ namespace Priririx.SevenZip
         private static string ExtractTool(string executable, string dependency = null)
         {
             // Reading DirectoryPath here creates the folder the first time either tool is needed.
-            string directory = SevenZipRuntime.DirectoryPath.Value;
+            string directory = DirectoryPath.Value;
             if (dependency != null)
                 ExtractResource(dependency, directory);
             ExtractResource(executable, directory);
@@ -121,7 +121,7 @@ namespace Priririx.SevenZip
             // file names.
             string arguments = "a -t7z -m0=lzma2 -md=192m -mx=9 -mmt=1 -y -bso0 -bsp0 -bse2 -- " +
                 Quote(archive) + " " + Quote(source);
-            using (Process process = SevenZipRuntime.Start(EncoderPath.Value, arguments, false))
+            using (Process process = Start(EncoderPath.Value, arguments, false))
             using (token.Register(() => Stop(process)))
             {
                 // Stderr is read in the background from the start so that a full pipe cannot stall
@@ -147,7 +147,7 @@ namespace Priririx.SevenZip
         {
             // -so sends the extracted content to stdout, which is read below.
             string arguments = "x -so -bsp0 -bse2 -- " + Quote(archive);
-            using (Process process = SevenZipRuntime.Start(DecoderPath.Value, arguments, true))
+            using (Process process = Start(DecoderPath.Value, arguments, true))
             using (token.Register(() => Stop(process)))
             {
                 Task<string> errorTask = process.StandardError.ReadToEndAsync();
